@@ -114,7 +114,7 @@ namespace FishGrazingAsImGoing
             {
                 if (!SettingsNetwork.CanFillet || !Filleting.HasFilletingTool(__instance)) return;
                 Recipe hand = Filleting.GetHandRecipe();
-                if (!Filleting.RawFishCraftingDisabled && Filleting.RecipeDiscovered(__instance, hand)) __0.Add(hand);
+                if (!Filleting.RawFishCraftingDisabled && hand.m_enabled && Filleting.RecipeDiscovered(__instance, hand)) __0.Add(hand);
                 if (ModSettings.UniqueFillets.Value) UniqueFilletRecipes.Add(__instance, source, __0);
             }
             else if (Filleting.RawFishCraftingDisabled && station.m_name == Filleting.SourceStation?.m_name)
