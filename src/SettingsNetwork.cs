@@ -20,7 +20,7 @@ internal sealed class SettingsNetwork:IDisposable {
  /// Switching network resets all peer and cache state; client mode is cleared first, then set again
  /// only when connected to a remote server.
  /// </summary>
- internal void Begin(ZNet value) { if(network==value)return; ActionHooks.SetNetwork(value); live.SetClient(false); peers.Clear(); network=value; dirty=false; server=null; requestPending=false; nextCleanup=nextPublish=nextRequest=0; encodedSettings=null; encodedFillets=null; Array.Clear(packets,0,packets.Length); fillets?.SetClient(false); live.SetClient(value!=null&&!value.IsServer()); fillets?.SetClient(value!=null&&!value.IsServer()); }
+ internal void Begin(ZNet value) { if((object)network==value)return; ActionHooks.SetNetwork(value); live.SetClient(false); peers.Clear(); network=value; dirty=false; server=null; requestPending=false; nextCleanup=nextPublish=nextRequest=0; encodedSettings=null; encodedFillets=null; Array.Clear(packets,0,packets.Length); fillets?.SetClient(false); live.SetClient(value!=null&&!value.IsServer()); fillets?.SetClient(value!=null&&!value.IsServer()); }
  /// <summary>
  /// Clients track only the server peer, and only the server answers requests; each side greets the
  /// other with its version.
