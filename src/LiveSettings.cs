@@ -81,16 +81,30 @@ namespace FishGrazingAsImGoing
         }
 
         /// <summary>
-        /// Swaps values in without saving each one; the caller restores them the same way.
+        /// Stops saving on each set and marks the values as preserved, until Release.
         /// </summary>
-        private bool Swap(SettingsSnapshot values)
+        private bool Hold()
         {
-            bool save = Config.SaveOnConfigSet, preserving = Preserving;
+            bool save = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             Preserving = true;
-            try { values.Apply(); }
-            finally { Preserving = preserving; Config.SaveOnConfigSet = save; }
             return save;
+        }
+
+        private void Release(bool save)
+        {
+            Preserving = false;
+            Config.SaveOnConfigSet = save;
+        }
+
+        /// <summary>
+        /// Swaps values in without saving each one; the caller restores them the same way.
+        /// </summary>
+        private void Swap(SettingsSnapshot values)
+        {
+            bool save = Hold();
+            try { values.Apply(); }
+            finally { Release(save); }
         }
 
         /// <summary>
@@ -108,9 +122,7 @@ namespace FishGrazingAsImGoing
             {
                 this.owner = owner;
                 before = SettingsSnapshot.Capture();
-                save = owner.Config.SaveOnConfigSet;
-                owner.Config.SaveOnConfigSet = false;
-                owner.Preserving = true;
+                save = owner.Hold();
             }
 
             internal void Finish(Exception exception)
@@ -119,7 +131,7 @@ namespace FishGrazingAsImGoing
                 finished = true;
                 if (exception == null) owner.Local = SettingsSnapshot.Capture();
                 try { (owner.Remote ?? before).Apply(); }
-                finally { owner.Preserving = false; owner.Config.SaveOnConfigSet = save; }
+                finally { owner.Release(save); }
             }
         }
 

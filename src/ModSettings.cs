@@ -57,18 +57,6 @@ namespace FishGrazingAsImGoing
             TooltipText.SettingChanged += TooltipChanged;
         }
 
-        internal static void Disconnect()
-        {
-            if (FilletingTools == null) return;
-            FilletingTools.SettingChanged -= ToolsChanged;
-            UniqueFillets.SettingChanged -= RulesChanged;
-            YieldMultiplier.SettingChanged -= RulesChanged;
-            CancelOnMovement.SettingChanged -= ActionsChanged;
-            ActionAnimation.SettingChanged -= ActionsChanged;
-            AddToTooltip.SettingChanged -= TooltipChanged;
-            TooltipText.SettingChanged -= TooltipChanged;
-        }
-
         private static void ToolsChanged(object sender, EventArgs args)
         {
             // Setting the normalized text raises this handler again, which then applies it.

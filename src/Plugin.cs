@@ -87,7 +87,6 @@ namespace FishGrazingAsImGoing
             HandBloodEffect.Dispose();
             FilletDiscovery.Reset();
             MovementGuard.Reset();
-            ModSettings.Disconnect();
             if (LiveSettings.Instance == live) LiveSettings.Instance = null;
         }
     }

@@ -51,12 +51,10 @@ namespace BepInEx.Logging
 
     public class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source) =>
-            (Data, Level, Source) = (data, level, source);
+        public LogEventArgs(object data, LogLevel level) => (Data, Level) = (data, level);
 
         public object Data { get; }
         public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
     }
 
     public interface ILogListener : IDisposable
@@ -76,22 +74,17 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) => SourceName = sourceName;
 
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
 
         public void Log(LogLevel level, object data)
         {
             Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-            var args = new LogEventArgs(data, level, this);
-            LogEvent?.Invoke(this, args);
+            var args = new LogEventArgs(data, level);
             foreach (var listener in Logger.Listeners.ToArray())
                 listener.LogEvent(this, args);
         }
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -100,8 +93,7 @@ namespace BepInEx.Configuration
     public class ConfigDefinition
     {
         public ConfigDefinition(string section, string key)
-            => (Section, Key) = (section ?? throw new ArgumentNullException(nameof(section)),
-                key ?? throw new ArgumentNullException(nameof(key)));
+            => (Section, Key) = (section, key);
 
         public string Section { get; }
         public string Key { get; }
@@ -127,22 +119,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (minValue.CompareTo(maxValue) > 0)
-                throw new ArgumentException("minValue must not be greater than maxValue.", nameof(minValue));
-            (MinValue, MaxValue) = (minValue, maxValue);
-        }
+        public AcceptableValueRange(T minValue, T maxValue) => (MinValue, MaxValue) = (minValue, maxValue);
 
         public T MinValue { get; }
         public T MaxValue { get; }
@@ -150,53 +133,34 @@ namespace BepInEx.Configuration
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-                throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
+        public AcceptableValueList(params T[] acceptableValues) => AcceptableValues = acceptableValues;
 
         public T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+        public override object Clamp(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v)) ? value : AcceptableValues[0];
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
+    // The value types the plugin's settings use: string, bool and float.
     public static class TomlTypeConverter
     {
         public static string ConvertToString(object value, Type valueType)
         {
-            if (valueType == typeof(string)) return (string)value ?? "";
             if (valueType == typeof(bool)) return (bool)value ? "true" : "false";
-            if (valueType == typeof(int)) return ((int)value).ToString(CultureInfo.InvariantCulture);
             if (valueType == typeof(float)) return ((float)value).ToString("R", CultureInfo.InvariantCulture);
-            if (valueType == typeof(double)) return ((double)value).ToString("R", CultureInfo.InvariantCulture);
-            if (valueType.IsEnum) return value.ToString();
-            throw new NotSupportedException($"Settings of type {valueType} are not supported.");
+            return (string)value ?? "";
         }
 
         public static object ConvertToValue(string value, Type valueType)
         {
-            var inv = CultureInfo.InvariantCulture;
             if (valueType == typeof(string)) return value;
-            if (valueType == typeof(bool) && string.Equals(value, "true", StringComparison.OrdinalIgnoreCase)) return true;
-            if (valueType == typeof(bool) && string.Equals(value, "false", StringComparison.OrdinalIgnoreCase)) return false;
-            if (valueType == typeof(int) && int.TryParse(value, NumberStyles.Integer, inv, out var i)) return i;
-            if (valueType == typeof(float) && float.TryParse(value, NumberStyles.Float, inv, out var f)) return f;
-            if (valueType == typeof(double) && double.TryParse(value, NumberStyles.Float, inv, out var d)) return d;
-            if (valueType.IsEnum && Enum.TryParse(valueType, value, true, out var e)) return e;
-            if (valueType != typeof(bool) && valueType != typeof(int) && valueType != typeof(float)
-                && valueType != typeof(double) && !valueType.IsEnum)
-                throw new NotSupportedException($"Settings of type {valueType} are not supported.");
+            if (valueType == typeof(bool) && bool.TryParse(value, out var b)) return b;
+            if (valueType == typeof(float) && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var f)) return f;
             throw new FormatException($"'{value}' is not a valid {valueType.Name}.");
         }
     }
@@ -291,8 +255,7 @@ namespace BepInEx.Configuration
         {
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out var existing))
-                return existing as ConfigEntry<T> ?? throw new ArgumentException(
-                    $"[{section}] {key} is already bound as {existing.SettingType.Name}, not {typeof(T).Name}.");
+                return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             _entries[definition] = entry;
             if (_orphans.TryGetValue(definition, out var stored))

@@ -13,7 +13,6 @@ public class Inventory
     private float m_totalWeight;
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public float GetTotalWeight() => m_totalWeight;
 
     public int CountItems(string name)
     {
@@ -52,13 +51,6 @@ public class Inventory
             if (item.m_stack <= 0) m_inventory.RemoveAt(i);
         }
         Changed();
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
     }
 
     private void UpdateTotalWeight()

@@ -8,7 +8,6 @@ public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public float m_craftDuration = 2f;
-    public InventoryGrid m_playerGrid;
     public string m_recipeHint = "";
     private InventoryGrid m_containerGrid;
     private List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
@@ -23,7 +22,6 @@ public class InventoryGui : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.m_visible;
     public bool IsCrafting() => m_craftTimer >= 0f;
     public IReadOnlyList<RecipeDataPair> GetAvailableRecipes() => m_availableRecipes;
-    public Recipe GetSelectedRecipe() => m_selectedRecipe?.Recipe;
 
     public void Show()
     {
@@ -108,7 +106,6 @@ public class InventoryGrid : MonoBehaviour
     private Inventory m_inventory;
 
     public Inventory GetInventory() => m_inventory;
-    public void SetInventory(Inventory inventory) => m_inventory = inventory;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip) =>

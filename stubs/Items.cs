@@ -104,8 +104,6 @@ public class ItemDrop : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
-
     public class Requirement
     {
         public ItemDrop m_resItem;
@@ -135,14 +133,11 @@ public class CraftingStation : MonoBehaviour
 
 public class CookingStation : MonoBehaviour
 {
-    public string m_name = "";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public bool IsItemAllowed(ItemDrop.ItemData item) => item?.m_dropPrefab != null && GetItemConversion(item.m_dropPrefab.name) != null;
 
     // What an item put on the station cooks into, or null when the station does not take it.
     public ItemConversion GetItemConversion(string itemName)
@@ -230,9 +225,6 @@ public class TimedDestruction : MonoBehaviour { }
 public class ZSFX : MonoBehaviour
 {
     public bool m_playOnAwake = true;
-    public bool m_played;
-
-    private void Awake() => m_played = m_playOnAwake;
 }
 
 public class LRUCache<T>

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using System.Text;
 
 namespace UnityEngine.Rendering
 {
@@ -222,39 +221,19 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-
-        public T GetComponentInChildren<T>()
-        {
-            var list = new List<T>();
-            Collect(list, false, true);
-            return list.Count > 0 ? list[0] : default;
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            Collect(list, includeInactive, false);
+            Collect(list, includeInactive);
             return list.ToArray();
         }
 
         // Self first, then children depth-first.
-        void Collect<T>(List<T> list, bool includeInactive, bool firstOnly)
+        void Collect<T>(List<T> list, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return;
-            foreach (var c in components)
-            {
-                if (c is not T t) continue;
-                list.Add(t);
-                if (firstOnly) return;
-            }
-            foreach (var child in transform.children)
-            {
-                child.gameObject.Collect(list, includeInactive, firstOnly);
-                if (firstOnly && list.Count > 0) return;
-            }
+            list.AddRange(components.OfType<T>());
+            foreach (var child in transform.children) child.gameObject.Collect(list, includeInactive);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -319,8 +298,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal void RunAwake()
@@ -349,7 +326,6 @@ namespace UnityEngine
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward => rotation * Vector3.forward;
-        public int childCount => children.Count;
 
         // No rotation or scale in the hierarchy: world position is the parent's plus the local one.
         public Vector3 position
@@ -357,8 +333,6 @@ namespace UnityEngine
             get => parentTransform is null ? localPosition : parentTransform.position + localPosition;
             set => localPosition = parentTransform is null ? value : value - parentTransform.position;
         }
-
-        public Transform GetChild(int index) => children[index];
 
         // Direct child by name; "a/b/c" walks a path.
         public Transform Find(string name)
@@ -420,17 +394,10 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        // FNV-1a over the UTF-8 bytes.
-        public static int StringToHash(string name)
-        {
-            uint hash = 2166136261;
-            foreach (byte b in Encoding.UTF8.GetBytes(name ?? ""))
-                hash = unchecked((hash ^ b) * 16777619);
-            return unchecked((int)hash);
-        }
+        public static int StringToHash(string name) => name.GetStableHashCode();
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Int = 3, Bool = 4 }
 
     public struct Vector3
     {
@@ -442,17 +409,14 @@ namespace UnityEngine
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 forward => new(0, 0, 1);
         public static Vector3 up => new(0, 1, 0);
-        public static Vector3 right => new(1, 0, 0);
 
         public float sqrMagnitude => x * x + y * y + z * z;
-        public float magnitude => MathF.Sqrt(sqrMagnitude);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
@@ -473,20 +437,6 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
         public static Quaternion identity => new(0, 0, 0, 1);
-
-        // Degrees; rotates about z, then x, then y (Unity's order).
-        public static Quaternion Euler(float x, float y, float z)
-        {
-            const float half = MathF.PI / 360f;
-            float sx = MathF.Sin(x * half), cx = MathF.Cos(x * half);
-            float sy = MathF.Sin(y * half), cy = MathF.Cos(y * half);
-            float sz = MathF.Sin(z * half), cz = MathF.Cos(z * half);
-            return new Quaternion(
-                cy * sx * cz + sy * cx * sz,
-                sy * cx * cz - cy * sx * sz,
-                cy * cx * sz - sy * sx * cz,
-                cy * cx * cz + sy * sx * sz);
-        }
 
         // v' = v + 2w(q x v) + 2 q x (q x v)
         public static Vector3 operator *(Quaternion q, Vector3 v)
@@ -544,10 +494,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     public static class SystemInfo
@@ -561,7 +509,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Random
@@ -569,16 +516,7 @@ namespace UnityEngine
         static System.Random rng = new(0);
 
         public static float value => rng.NextSingle();
-        public static float Range(float min, float max) => min + (max - min) * rng.NextSingle();
-        public static int Range(int min, int max) => min >= max ? min : rng.Next(min, max);
         public static void InitState(int seed) => rng = new System.Random(seed);
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 
     // Not Unity API: the stand-in's own frame driver, called by the host.
@@ -589,14 +527,11 @@ namespace UnityEngine
         internal static readonly List<(Object obj, float due)> scheduled = new();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
 
-        public static IReadOnlyList<GameObject> Roots => roots.Where(g => !g.destroyed).ToList();
-
         public static void Frame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.frameCount++;
 
             var due = scheduled.Where(s => s.due <= Time.time).ToList();
             scheduled.RemoveAll(s => s.due <= Time.time);

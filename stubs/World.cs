@@ -35,7 +35,7 @@ public sealed class World
         {
             ["item_fish_raw"] = "Raw fish", ["item_fish_cooked"] = "Cooked fish", ["item_knife_flint"] = "Flint knife",
             ["item_weight"] = "Weight", ["msg_newrecipe"] = "New recipe", ["piece_preptable"] = "Food preparation table",
-            ["piece_workbench"] = "Workbench", ["piece_cookingstation"] = "Cooking station",
+            ["piece_workbench"] = "Workbench",
             ["inventory_onlyoneingredient"] = "Requires only one of the ingredients"
         };
         for (int i = 0; i < FishNames.Length; i++) words["animal_fish" + (i + 1)] = FishNames[i];
@@ -57,7 +57,6 @@ public sealed class World
         bench.m_name = "$piece_workbench";
         bench.m_useAnimation = 1;
         CookingStation cooking = Piece<CookingStation>("piece_cookingstation");
-        cooking.m_name = "$piece_cookingstation";
         cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = cooked, m_cookTime = 25f });
         Piece<TimedDestruction>("vfx_BloodHit").gameObject.AddComponent<ZNetView>();
         Piece<ZSFX>("sfx_blob_hit").gameObject.AddComponent<ZNetView>();
