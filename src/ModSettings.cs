@@ -63,6 +63,8 @@ namespace FishGrazingAsImGoing
             string tools = ToolCategories.Normalize(FilletingTools.Value);
             if (tools != FilletingTools.Value) { FilletingTools.Value = tools; return; }
             RulesChanged(sender, args);
+            // An open tool tooltip gains or loses the hint with the tool set.
+            if (LiveSettings.Instance?.Preserving != true) FilletUiRefresh.Queue();
         }
 
         private static void RulesChanged(object sender, EventArgs args)

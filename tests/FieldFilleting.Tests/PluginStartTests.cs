@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using FishGrazingAsImGoing;
 using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace FieldFilleting.Tests
@@ -98,6 +99,21 @@ namespace FieldFilleting.Tests
             Assert.EndsWith("Can be used to fillet fish", Tooltip(knife));
             Assert.DoesNotContain("fillet fish", Tooltip(Item(player, "$animal_fish1")));
             Assert.DoesNotContain("fillet fish", Tooltip(Item(player, "$item_fish_raw")));
+
+            // An open tooltip follows the tool set on the next frame, both ways.
+            ModSettings.FilletingTools.Value = "daggers, axes";
+            var axe = new ItemDrop.ItemData { m_shared = { m_name = "$item_axe_flint",
+                m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.Axes } };
+            UITooltip open = new GameObject("Tooltip").AddComponent<UITooltip>();
+            new GameObject("Grid").AddComponent<InventoryGrid>().CreateItemTooltip(axe, open);
+            Assert.EndsWith("Can be used to fillet fish", open.m_shown);
+            ModSettings.FilletingTools.Value = "daggers";
+            host.Frames(1);
+            Assert.DoesNotContain("fillet fish", open.m_shown);
+            ModSettings.FilletingTools.Value = "daggers, axes";
+            host.Frames(1);
+            Assert.EndsWith("Can be used to fillet fish", open.m_shown);
+
             ModSettings.AddToTooltip.Value = false;
             Assert.DoesNotContain("fillet fish", Tooltip(knife));
         }
