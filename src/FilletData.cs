@@ -223,8 +223,8 @@ namespace FishGrazingAsImGoing
             if (old.Entries.Count != current.Entries.Count) return false;
             foreach (FilletEntry entry in current.Entries)
             {
-                // Substring(13) drops the 13-character "FGAGI_RawFish" prefix plus the next
-                // character, so every current Prefabname must be longer than 13 characters.
+                // Substring(13) drops the 13-character "dbff_RawFish_" prefix, separator included;
+                // FilletCatalog keeps every current Prefabname longer than that.
                 FilletEntry prior = old.Find(entry.Prefabname); string species = entry.Prefabname.Substring(13).ToLowerInvariant();
                 if (species == "fish4_cave") species = "fish4";
                 // Matches only if every entry equals the generated old default; a single edited
