@@ -56,7 +56,7 @@ namespace FishGrazingAsImGoing
             // A path given under an old or items file name is redirected to fillet.yaml in the
             // FieldFilleting subdirectory, whether or not it already sits there.
             if (string.Equals(name, PreviousFileName, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(name, "FishGrazingAsImGoing.Fillets.yaml", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(name, LegacyFiles.FilletsFileName, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(name, ItemsFileName, StringComparison.OrdinalIgnoreCase))
             {
                 string directory = Path.GetDirectoryName(full);
@@ -114,7 +114,7 @@ namespace FishGrazingAsImGoing
                 // Ordinal sort plus the fixed target order gives a deterministic priority. Earlier
                 // paths win duplicate species in ImportLegacy.
                 Array.Sort(files, StringComparer.Ordinal);
-                foreach (string target in new[] { ItemsFileName, PreviousFileName, "FishGrazingAsImGoing.Fillets.yaml", FileName })
+                foreach (string target in new[] { ItemsFileName, PreviousFileName, LegacyFiles.FilletsFileName, FileName })
                     foreach (string candidate in files)
                         if (candidate != FilePath &&
                             (string.Equals(Path.GetFileName(candidate), target, StringComparison.OrdinalIgnoreCase) ||
@@ -223,9 +223,8 @@ namespace FishGrazingAsImGoing
             if (old.Entries.Count != current.Entries.Count) return false;
             foreach (FilletEntry entry in current.Entries)
             {
-                // Substring(13) drops the 13-character "dbff_RawFish_" prefix, separator included;
-                // FilletCatalog keeps every current Prefabname longer than that.
-                FilletEntry prior = old.Find(entry.Prefabname); string species = entry.Prefabname.Substring(13).ToLowerInvariant();
+                // FilletCatalog keeps every current Prefabname longer than its prefix.
+                FilletEntry prior = old.Find(entry.Prefabname); string species = entry.Prefabname.Substring(FilletApi.PrefabPrefix.Length).ToLowerInvariant();
                 if (species == "fish4_cave") species = "fish4";
                 // Matches only if every entry equals the generated old default; a single edited
                 // field makes the file count as user content.

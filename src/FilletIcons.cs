@@ -34,7 +34,7 @@ internal sealed class FilletIcons : IDisposable
     /// <summary>
     /// Icons live in FieldFilleting/icons under the given config directory.
     /// </summary>
-    internal static string GetPath(string configDirectory) => Path.Combine(configDirectory, "FieldFilleting", "icons");
+    internal static string GetPath(string configDirectory) => Path.Combine(configDirectory, FilletData.DirectoryName, "icons");
     /// <summary>
     /// With no graphics device or on a dedicated server, no textures are built and the watcher is
     /// not kept.
@@ -86,7 +86,7 @@ internal sealed class FilletIcons : IDisposable
     /// match does not.
     /// </summary>
     static bool IsIcon(string path) =>
-        Path.GetFileNameWithoutExtension(path).StartsWith("dbff_RawFish_", StringComparison.Ordinal) &&
+        Path.GetFileNameWithoutExtension(path).StartsWith(FilletApi.PrefabPrefix, StringComparison.Ordinal) &&
         string.Equals(Path.GetExtension(path), ".png", StringComparison.OrdinalIgnoreCase);
 
     void Changed(object sender, FileSystemEventArgs args)

@@ -131,8 +131,8 @@ internal static class FilletModels
         if (model != "FishRaw")
         {
             // Fillet prefabs cannot serve as a model source, and they fall back to Raw Fish.
-            prefab = model.StartsWith("dbff_RawFish_", System.StringComparison.Ordinal) ||
-                     model.StartsWith("FGAGI_RawFish_", System.StringComparison.Ordinal)
+            prefab = model.StartsWith(FilletApi.PrefabPrefix, System.StringComparison.Ordinal) ||
+                     model.StartsWith(FilletApi.LegacyPrefabPrefix, System.StringComparison.Ordinal)
                 ? null
                 : database.GetItemPrefab(model);
             if (prefab?.GetComponent<ItemDrop>() == null)

@@ -38,8 +38,8 @@ namespace FishGrazingAsImGoing {
 			foreach (var entry in entries) {
 				if (entry.Prefabname == null || entry.PrefabnameCooked == null || entry.Title == null ||
 						entry.Description == null || entry.UseModel == null ||
-						!entry.Prefabname.StartsWith("dbff_RawFish_", StringComparison.Ordinal) ||
-						entry.Prefabname.Length <= "dbff_RawFish_".Length ||
+						!entry.Prefabname.StartsWith(FilletApi.PrefabPrefix, StringComparison.Ordinal) ||
+						entry.Prefabname.Length <= FilletApi.PrefabPrefix.Length ||
 						entry.Prefabname.Length > 256 || entry.Title.Length > 512 ||
 						entry.Description.Length > 8192 || entry.UseModel.Length > 256 ||
 						entry.PrefabnameCooked.Length > 256 ||

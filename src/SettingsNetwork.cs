@@ -25,12 +25,12 @@ internal sealed class SettingsNetwork:IDisposable {
  /// Clients track only the server peer, and only the server answers requests; each side greets the
  /// other with its version.
  /// </summary>
- internal void Register(ZNet net,ZNetPeer peer) { if(net==null||peer==null||peer.m_rpc==null)return; Begin(net); if(!net.IsServer()&&!peer.m_server)return; if(peers.ContainsKey(peer.m_rpc))return; if(!net.IsServer()){server=null;live.WaitForServer();fillets?.WaitForServer();} peers.Add(peer.m_rpc,new Peer{Value=peer,Started=Time.realtimeSinceStartup}); peer.m_rpc.Register<string>(HelloRpc,ReceiveHello); peer.m_rpc.Register<ZPackage>(SettingsRpc,ReceiveSettings); if(net.IsServer())peer.m_rpc.Register<int>(RequestRpc,ReceiveRequest); peer.m_rpc.Invoke(HelloRpc,new object[] { "1.0.3" }); }
+ internal void Register(ZNet net,ZNetPeer peer) { if(net==null||peer==null||peer.m_rpc==null)return; Begin(net); if(!net.IsServer()&&!peer.m_server)return; if(peers.ContainsKey(peer.m_rpc))return; if(!net.IsServer()){server=null;live.WaitForServer();fillets?.WaitForServer();} peers.Add(peer.m_rpc,new Peer{Value=peer,Started=Time.realtimeSinceStartup}); peer.m_rpc.Register<string>(HelloRpc,ReceiveHello); peer.m_rpc.Register<ZPackage>(SettingsRpc,ReceiveSettings); if(net.IsServer())peer.m_rpc.Register<int>(RequestRpc,ReceiveRequest); peer.m_rpc.Invoke(HelloRpc,new object[] { Plugin.Version }); }
  /// <summary>
  /// Only the first hello counts, and versions must match exactly; the server then pushes settings,
  /// while a client records the sender as its server.
  /// </summary>
- internal void ReceiveHello(ZRpc rpc,string version) { if(network==null||!peers.TryGetValue(rpc,out Peer peer)||peer.SaidHello)return; peer.SaidHello=true; peer.Compatible=string.Equals(version,"1.0.3",StringComparison.Ordinal); if(!peer.Compatible){Plugin.Warn("GalviRia versions differ. Install 1.0.3 on server and clients for config sync.");return;} if(network.IsServer())Send(rpc,peer);else server=rpc; }
+ internal void ReceiveHello(ZRpc rpc,string version) { if(network==null||!peers.TryGetValue(rpc,out Peer peer)||peer.SaidHello)return; peer.SaidHello=true; peer.Compatible=string.Equals(version,Plugin.Version,StringComparison.Ordinal); if(!peer.Compatible){Plugin.Warn("GalviRia versions differ. Install 1.0.3 on server and clients for config sync.");return;} if(network.IsServer())Send(rpc,peer);else server=rpc; }
 
  /// <summary>
  /// Packets are cached per section mask (1 settings, 2 fillets, 3 both); a changed snapshot drops
