@@ -173,7 +173,7 @@ namespace FishGrazingAsImGoing
         }
         private static bool HasHeldItems(Player target)
         {
-            return rightItem((Humanoid)target) != null || leftItem((Humanoid)target) != null;
+            return rightItem(target) != null || leftItem(target) != null;
         }
 
         internal static bool Owns(Player target) { return player != null && player == target; }

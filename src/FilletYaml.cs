@@ -280,10 +280,9 @@ namespace FishGrazingAsImGoing
         static string Quote(string value)
         {
             StringBuilder result = new StringBuilder("\"");
-            string text = value;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < value.Length; i++)
             {
-                char c = text[i];
+                char c = value[i];
                 switch (c)
                 {
                 case '"': result.Append("\\\""); break;
@@ -347,7 +346,7 @@ namespace FishGrazingAsImGoing
                 if (indent != 2) return false;
                 int colon = line.IndexOf(':');
                 if (colon <= 0) return false;
-                string field = colon > 0 ? line.Substring(0, colon).Trim() : "";
+                string field = line.Substring(0, colon).Trim();
                 if (field != "displayName" && field != "description" && field != "useModel" && field != "weightPerUnit" && field != "PrefabnameCooked") return false;
                 string style = line.Substring(colon + 1).Trim();
                 // Block lines are skipped by index so their content is not checked as fields.
