@@ -85,7 +85,7 @@ namespace FishGrazingAsImGoing
                     // Migrate deliberate legacy content. Omission is deserialized into the exact current schema.
                     if (legacy.Count > 0) ImportLegacy(legacy);
                     else using (FileStream f = new FileStream(FilePath, FileMode.CreateNew, FileAccess.Write))
-                        using (StreamWriter w = new StreamWriter(f, new UTF8Encoding(false))) w.Write(ReadApprovedDefaults());
+                        using (StreamWriter w = new StreamWriter(f, new UTF8Encoding(false))) w.Write(ReadBundledDefaults());
                 }
                 // Legacy files are archived only after the active file was successfully read and
                 // normalized; if that fails, the originals stay in place for correction.
@@ -157,7 +157,7 @@ namespace FishGrazingAsImGoing
                     FileStamp stamp; string text = ReadStable(path, out stamp);
                     // Untouched old defaults are replaced by the bundled defaults instead of being
                     // converted field by field.
-                    string canonical = IsLegacyDefault(text) ? ReadApprovedDefaults() : FilletYaml.WithCurrentSchema(text);
+                    string canonical = IsLegacyDefault(text) ? ReadBundledDefaults() : FilletYaml.WithCurrentSchema(text);
                     FilletCatalog catalog = FilletYaml.Parse(canonical);
                     // Added only after a successful parse, so unreadable files are neither merged
                     // nor later checked for changes.
@@ -210,7 +210,7 @@ namespace FishGrazingAsImGoing
         }
 
         // Bundled, reviewed source of truth for first-run generation and failed regeneration.
-        private static string ReadApprovedDefaults()
+        private static string ReadBundledDefaults()
         {
             using (Stream s = typeof(Plugin).Assembly.GetManifestResourceStream("FieldFilleting.FilletsDefaults") ?? throw new FileNotFoundException("Bundled fillet YAML is unavailable."))
             using (StreamReader r = new StreamReader(s)) return r.ReadToEnd();
@@ -219,7 +219,7 @@ namespace FishGrazingAsImGoing
         {
             // Recognize only complete pre-raw-name defaults (including @base defaults) for schema migration.
             if (text.IndexOf("Prefabname: FGAGI_RawFish_", StringComparison.Ordinal) < 0) return false;
-            FilletCatalog old = FilletYaml.Parse(text), current = FilletYaml.Parse(ReadApprovedDefaults());
+            FilletCatalog old = FilletYaml.Parse(text), current = FilletYaml.Parse(ReadBundledDefaults());
             if (old.Entries.Count != current.Entries.Count) return false;
             foreach (FilletEntry entry in current.Entries)
             {
@@ -240,7 +240,7 @@ namespace FishGrazingAsImGoing
             try
             {
                 bool legacy = IsLegacyDefault(text);
-                string current = legacy ? ReadApprovedDefaults() : FilletYaml.WithCurrentSchema(text);
+                string current = legacy ? ReadBundledDefaults() : FilletYaml.WithCurrentSchema(text);
                 // Already current: no write and no backup.
                 if (current == text) return text;
                 temp = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -90,10 +90,10 @@ namespace FishGrazingAsImGoing
                 Recipe hand = Filleting.GetHandRecipe(), table = Filleting.SourceRecipe;
                 if (hand == null || table == null || table.m_resources == null) return;
                 bool tool = Filleting.HasFilletingTool(player); bool discovered = Filleting.RecipeDiscovered(player, hand);
-                bool cached = !Filleting.RawFishCraftingDisabled;
-                // Cached keys survive until the tool is present, so the message fires once it is
+                bool rawFishOffered = !Filleting.RawFishCraftingDisabled;
+                // The Raw Fish hand message waits until a tool is present, so it fires once one is
                 // picked up.
-                waitingForTool = cached && !tool && discovered && !announced.Contains("hand:FishRaw");
+                waitingForTool = rawFishOffered && !tool && discovered && !announced.Contains("hand:FishRaw");
                 bool unique = ModSettings.UniqueFillets.Value && table.m_requireOnlyOneIngredient;
                 if (unique)
                 {
@@ -102,7 +102,7 @@ namespace FishGrazingAsImGoing
                 }
                 // Cleared before the loop; a missing dish sets pending again for a retry.
                 pending = false; seen.Clear();
-                if (cached && tool && discovered) Notify(hud, "hand:FishRaw", table.m_item, "Hand filleting", ref changed);
+                if (rawFishOffered && tool && discovered) Notify(hud, "hand:FishRaw", table.m_item, "Hand filleting", ref changed);
                 if (!unique) return;
                 foreach (Piece.Requirement requirement in table.m_resources)
                 {

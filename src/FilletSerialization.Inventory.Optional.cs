@@ -35,12 +35,12 @@ namespace FishGrazingAsImGoing
         {
             try
             {
-                InventoryGrid live = containerGrid == null ? null : containerGrid.GetValue(gui) as InventoryGrid;
+                InventoryGrid container = containerGrid == null ? null : containerGrid.GetValue(gui) as InventoryGrid;
                 Inventory playerInventory = player?.GetInventory();
-                Inventory liveInventory = live == null ? null : inventory == null ? null : inventory.Invoke(live, null) as Inventory;
+                Inventory containerInventory = container == null ? null : inventory == null ? null : inventory.Invoke(container, null) as Inventory;
                 // Only a separate container's weight is recomputed here; the player's own
                 // inventory is skipped.
-                if (liveInventory != null && liveInventory != playerInventory && weight != null) weight.Invoke(liveInventory, null);
+                if (containerInventory != null && containerInventory != playerInventory && weight != null) weight.Invoke(containerInventory, null);
                 UITooltip tooltip = current?.GetValue(null) as UITooltip;
                 // && binds tighter than ||, so this returns when the bound item is neither a
                 // fillet nor a potential tool.
@@ -222,16 +222,16 @@ namespace FishGrazingAsImGoing
             if (candidate == null) return;
             // The workbench prefab supplies the animation index. The filleting source station is
             // only a fallback when that prefab cannot be found.
-            var pack = ZNetScene.instance?.GetPrefab("piece_workbench")?.GetComponent<CraftingStation>();
-            if (pack == null) pack = Filleting.SourceStation;
-            if (pack == null) return;
+            var station = ZNetScene.instance?.GetPrefab("piece_workbench")?.GetComponent<CraftingStation>();
+            if (station == null) station = Filleting.SourceStation;
+            if (station == null) return;
             bool integer = HasParameter(candidate, "crafting", AnimatorControllerParameterType.Int);
             if (!integer && (!HasParameter(candidate, "crafting", AnimatorControllerParameterType.Bool) || !HasParameter(candidate, "crafting_station", AnimatorControllerParameterType.Int)))
             { if (!warnedParameters) { warnedParameters = true; Plugin.Warn("The character controller has no supported crafting animation parameters."); } return; }
             // Hashes are computed once and kept for later calls; they do not depend on the
             // animator.
             if (!hashesReady) { craftingHash = (int)getHash.Invoke(null, new object[] { "crafting" }); stationHash = (int)getHash.Invoke(null, new object[] { "crafting_station" }); craftingAnimatorHash = UnityEngine.Animator.StringToHash("crafting"); stationAnimatorHash = UnityEngine.Animator.StringToHash("crafting_station"); hashesReady = true; }
-            stationAnimation = pack.m_useAnimation; integerCrafting = integer;
+            stationAnimation = station.m_useAnimation; integerCrafting = integer;
             if (HasHeldItems(target))
             {
                 // Held items are sheathed first. The pose starts only after 0.35 s of real time
